@@ -1,0 +1,7 @@
+namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
+{
+    public class constants
+    {
+        
+    }
+}
