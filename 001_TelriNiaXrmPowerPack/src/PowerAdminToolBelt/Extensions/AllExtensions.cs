@@ -78,7 +78,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 qe.Criteria.FilterOperator = LogicalOperator.And;
 
                 var timeCondition = new ConditionExpression();
-                if (ruleKey == RuleName.AuditLogRule)
+                if (ruleKey == Config.ruleKey_auditLogs)
                 {
                     timeCondition.AttributeName = Utility.DecodeSign("1eaa25de42b145a3bbc8280c33ec5b42");
                 }
@@ -95,14 +95,14 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
 
                 switch (ruleKey)
                 {
-                    case RuleName.WorkFlowRule:
+                    case Config.ruleKey_workflows:
                         timeCondition = new ConditionExpression();
                         timeCondition.AttributeName = Utility.DecodeSign("3625d2df040e43429b138d08eaa37518");
                         timeCondition.Operator = ConditionOperator.Equal;
                         timeCondition.Values.Add(100d);
                         ruleQueryChild.Conditions.Add(timeCondition);
                         break;
-                    case RuleName.DataImportJobsRule:
+                    case Config.ruleKey_importJobs:
                         timeCondition = new ConditionExpression();
                         timeCondition.AttributeName = Utility.DecodeSign("d02f3ab31f5249b9844f1f3bbd5cbb4e");
                         timeCondition.Operator = ConditionOperator.Equal;
@@ -375,14 +375,5 @@ namespace Org.BouncyCastle.Crypto.Prng
         void NextBytes(byte[] bytes);
 
         void NextBytes(byte[] bytes, int start, int len);
-    }
-}
-namespace TelriNia.Xrm.PowerPack.Registration
-{
-    public interface IGetLicenseKeyFromCloud
-    {
-        string CloudCallGetLicenseKey();
-
-        void SaveLicenseKey(string strKey);
     }
 }

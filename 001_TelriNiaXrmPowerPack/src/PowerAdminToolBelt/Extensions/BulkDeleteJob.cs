@@ -73,13 +73,13 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 request = new BulkDeleteRequest();
                 request.JobName = config.RuleName;
                 request.QuerySet = querySet;
-                // The first run is at 01:05 on the Saturday that TimeHelper returns for today. For
+                // The first run is at 01:05 on the Saturday that TimeZoneHelper.GetNextDayOfWeek returns for today. For
                 // example, a returned Saturday at 00:00 becomes 01:05 that day in the user's local
                 // time.
-                var scheduledDate = TimeHelper.GetFirstWeekday(DateTime.Today, DayOfWeek.Saturday).Add(new TimeSpan(01,05,00));
+                var scheduledDate = TimeZoneHelper.GetNextDayOfWeek(DateTime.Today, DayOfWeek.Saturday).Add(new TimeSpan(01,05,00));
                 // StartDateTime must be in UTC, so the local start time is converted using the
                 // time zone of userID.
-                request.StartDateTime = TimeHelper.GetUTCFromUsersTimeZone(service, userID, scheduledDate);
+                request.StartDateTime = TimeZoneHelper.ConvertLocalToUtc(service, userID, scheduledDate);
                 // Frequency None, or any unmatched value, gives an empty recurrence pattern.
                 request.RecurrencePattern = GetFrequency();
                 request.SendEmailNotification = config.SendEmailNotification;
@@ -255,37 +255,37 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 c.AttributeName = "name";
                 c.Operator = ConditionOperator.Equal;
                 
-                c.Values.Add(TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_WorkFlow);
+                c.Values.Add(Config.jobName_workflows);
                 fe.Conditions.Add(c);
                 c = new ConditionExpression();
                 c.AttributeName = "name";
                 c.Operator = ConditionOperator.Equal;
 
-                c.Values.Add(TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_TraceFiles);
+                c.Values.Add(Config.jobName_traceFiles);
                 fe.Conditions.Add(c);
                 c = new ConditionExpression();
                 c.AttributeName = "name";
                 c.Operator = ConditionOperator.Equal;
 
-                c.Values.Add(TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_ImportJobs);
+                c.Values.Add(Config.jobName_importJobs);
                 fe.Conditions.Add(c);
                 c = new ConditionExpression();
                 c.AttributeName = "name";
                 c.Operator = ConditionOperator.Equal;
 
-                c.Values.Add(TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_Email);
+                c.Values.Add(Config.jobName_emails);
                 fe.Conditions.Add(c);
                 c = new ConditionExpression();
                 c.AttributeName = "name";
                 c.Operator = ConditionOperator.Equal;
 
-                c.Values.Add(TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_Lead);
+                c.Values.Add(Config.jobName_leads);
                 fe.Conditions.Add(c);
                 c = new ConditionExpression();
                 c.AttributeName = "name";
                 c.Operator = ConditionOperator.Equal;
 
-                c.Values.Add(TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_AuditLog);
+                c.Values.Add(Config.jobName_auditLogs);
                 fe.Conditions.Add(c);
                 qe.Criteria.AddFilter(fe);
                 FilterExpression fe1 = new FilterExpression();
@@ -307,32 +307,32 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 {
                     var currentJob = e.GetAttributeValue<string>("name");
 
-                    if (currentJob == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_WorkFlow)
+                    if (currentJob == Config.jobName_workflows)
                     {
                         response.Rule_WorkFlow = true;
                         response.Duration_WorkFlow = ConvertQueryToDuration(e);
                     }                        
-                    else if (currentJob == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_ImportJobs)
+                    else if (currentJob == Config.jobName_importJobs)
                     {
                         response.Rule_ImportJobs = true;
                         response.Duration_ImportJobs = ConvertQueryToDuration(e);
                     }
-                    else if (currentJob == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_TraceFiles)
+                    else if (currentJob == Config.jobName_traceFiles)
                     {
                         response.Rule_TraceFiles = true;
                         response.Duration_TraceFiles = ConvertQueryToDuration(e);
                     }
-                    else if (currentJob == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_Lead)
+                    else if (currentJob == Config.jobName_leads)
                     {
                         response.Rule_Lead = true;
                         response.Duration_Lead = ConvertQueryToDuration(e);
                     }
-                    else if (currentJob == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_Email)
+                    else if (currentJob == Config.jobName_emails)
                     {
                         response.Rule_Email = true;
                         response.Duration_Email = ConvertQueryToDuration(e);
                     }
-                    else if (currentJob == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_AuditLog)
+                    else if (currentJob == Config.jobName_auditLogs)
                     {
                         response.Rule_AuditLog = true;
                         response.Duration_AuditLog = ConvertQueryToDuration(e);
@@ -355,7 +355,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
         {
             // For the audit log rule, the duration is the organization's auditretentiondays, not a
             // value taken from the job query.
-            if (i.GetAttributeValue<string>("name") == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_AuditLog)
+            if (i.GetAttributeValue<string>("name") == Config.jobName_auditLogs)
             {
                 try
                 {
@@ -395,14 +395,14 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                     {
                         // Trace file jobs store their period in intervalvalue, while every other
                         // rule uses retentionperiodinterval.
-                        if (i.GetAttributeValue<string>("name") == TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_TraceFiles &&
+                        if (i.GetAttributeValue<string>("name") == Config.jobName_traceFiles &&
                             c.AttributeName == "intervalvalue")
                         {
                            // short.Parse throws on a non-numeric value or one outside the short
                            // range, and the catch turns that into 0.
                            return short.Parse(c.Values[0].ToString());
                         }
-                        else if (i.GetAttributeValue<string>("name") != TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions.BulkDeleteJobs.Rule_TraceFiles &&
+                        else if (i.GetAttributeValue<string>("name") != Config.jobName_traceFiles &&
                             c.AttributeName == "retentionperiodinterval")
                         {
                             return short.Parse(c.Values[0].ToString());

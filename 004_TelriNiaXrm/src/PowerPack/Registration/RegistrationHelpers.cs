@@ -40,21 +40,4 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
         }
     }
-
-    [DataContract]
-    public class LicenseKeyWrapper : JSONserializable
-    {
-        public LicenseKeyWrapper(string strLicenseKey)
-        {
-            // Only null is refused; an empty string is accepted and stored as the key.
-            if (strLicenseKey == null)
-                throw new Exception("License Key cannot be null");
-            LicenseKey = strLicenseKey;
-
-        }
-        [DataMember]
-        public bool Success { get { return true; } set { } }
-        [DataMember]
-        public string LicenseKey { get; set; }
-    }
 }

@@ -34,6 +34,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
         string _featurePortalUrl;
         bool _success;
         private readonly Dictionary<string, string> extParams;
+        private const string extProgNotFound = "POExtension configuration parameters were not found.";
 
         /// <summary>
         /// A null parameter dictionary is rejected here, so later lookups can read extParams

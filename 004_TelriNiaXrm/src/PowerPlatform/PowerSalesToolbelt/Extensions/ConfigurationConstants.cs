@@ -31,21 +31,21 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolbelt.Extensions
             Microsoft.Xrm.Sdk.EntityCollection results;
             Microsoft.Xrm.Sdk.Query.QueryExpression expression = new Microsoft.Xrm.Sdk.Query.QueryExpression();
             expression.ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] {
-                        global::A.c8d664463a1eea828a5e7b72fdeb1b621.cdc9d2c045c50a314acf735d400a476a3(10614),
-                        global::A.c8d664463a1eea828a5e7b72fdeb1b621.cdc9d2c045c50a314acf735d400a476a3(10723)});
+                        global::A.StringTable.GetString(10614),
+                        global::A.StringTable.GetString(10723)});
             expression.Criteria.FilterOperator = Microsoft.Xrm.Sdk.Query.LogicalOperator.And;
             Microsoft.Xrm.Sdk.DataCollection<Microsoft.Xrm.Sdk.Query.ConditionExpression> conditions = expression.Criteria.Conditions;
-            string attributeName = global::A.c8d664463a1eea828a5e7b72fdeb1b621.cdc9d2c045c50a314acf735d400a476a3(10614);
+            string attributeName = global::A.StringTable.GetString(10614);
             Microsoft.Xrm.Sdk.Query.ConditionOperator conditionOperator = Microsoft.Xrm.Sdk.Query.ConditionOperator.In;
             // The string array is passed as object[] so each name becomes a separate value of the
             // In condition instead of one array value.
             object[] values = settingNames;
             conditions.Add(new Microsoft.Xrm.Sdk.Query.ConditionExpression(attributeName, conditionOperator, values));
-            expression.EntityName = global::A.c8d664463a1eea828a5e7b72fdeb1b621.cdc9d2c045c50a314acf735d400a476a3(10648);
+            expression.EntityName = global::A.StringTable.GetString(10648);
             // Reads without taking locks, so a value being changed at the same moment may be read
             // in either state.
             expression.NoLock = true;
-            expression.Orders.Add(new Microsoft.Xrm.Sdk.Query.OrderExpression(global::A.c8d664463a1eea828a5e7b72fdeb1b621.cdc9d2c045c50a314acf735d400a476a3(5747), Microsoft.Xrm.Sdk.Query.OrderType.Ascending));
+            expression.Orders.Add(new Microsoft.Xrm.Sdk.Query.OrderExpression(global::A.StringTable.GetString(5747), Microsoft.Xrm.Sdk.Query.OrderType.Ascending));
             query = expression;
             results = service.RetrieveMultiple(query);
             return results.Entities;
@@ -63,8 +63,8 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolbelt.Extensions
                 while (enumerator.MoveNext())
                 {
                     Microsoft.Xrm.Sdk.Entity record = enumerator.Current;
-                    string name = record.GetAttributeValue<string>(global::A.c8d664463a1eea828a5e7b72fdeb1b621.cdc9d2c045c50a314acf735d400a476a3(10614));
-                    string value = record.GetAttributeValue<string>(global::A.c8d664463a1eea828a5e7b72fdeb1b621.cdc9d2c045c50a314acf735d400a476a3(10723));
+                    string name = record.GetAttributeValue<string>(global::A.StringTable.GetString(10614));
+                    string value = record.GetAttributeValue<string>(global::A.StringTable.GetString(10723));
                     // The indexer rather than Add lets a repeated name overwrite the earlier value
                     // instead of throwing.
                     settings[name] = value;
