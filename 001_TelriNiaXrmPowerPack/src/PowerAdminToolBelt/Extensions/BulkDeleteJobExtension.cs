@@ -218,7 +218,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                     ConditionOperator.Equal, Config.PowerAdminToolbelt_ModelDrivenAppUniqueName));
                 Guid appModuleId = _service.RetrieveMultiple(find_query).Entities[0].Id;
 
-                string targetURLString = string.Format("{0}main.aspx?appid={1}",
+                string targetURLString = string.Format("{0}/main.aspx?appid={1}",
                                         orgURLString.TrimEnd(new char[] { '/' }), appModuleId);
                 _tracer.Trace("Model Driven App URL is : " + targetURLString);
                 _tracer.Trace("Exiting the method - PrepareMetaData");
