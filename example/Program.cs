@@ -1,6 +1,6 @@
 // The host's part: loads the records of a JSON scenario file into the CRM stand-in, runs the
 // plug-in class the scenario names once, and prints the output parameters, the trace and the
-// records afterwards.
+// records afterwards. Several scenario files run one after another against the same server.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,13 +14,22 @@ class Program
 {
     static int Main(string[] args)
     {
-        if (args.Length != 1)
+        if (args.Length == 0)
         {
-            Console.Error.WriteLine("usage: Example.exe <scenario.json>");
+            Console.Error.WriteLine("usage: Example.exe <scenario.json> [<scenario.json> ...]");
             return 2;
         }
-        JObject scenario = JObject.Parse(File.ReadAllText(args[0]));
         var service = new OrganizationService();
+        foreach (string path in args)
+        {
+            Console.WriteLine("######## " + path);
+            Run(JObject.Parse(File.ReadAllText(path)), service);
+        }
+        return 0;
+    }
+
+    static void Run(JObject scenario, OrganizationService service)
+    {
         JObject org = (JObject)scenario["organization"] ?? new JObject();
         service.OrganizationId = (Guid?)org["id"] ?? service.OrganizationId;
         service.OrganizationUniqueName = (string)org["name"] ?? service.OrganizationUniqueName;
@@ -54,6 +63,7 @@ class Program
         }
 
         var services = new PluginServices(service, context);
+        int requestsBefore = service.ExecutedRequests.Count;
         Type pluginType = typeof(POExtension).Assembly.GetType((string)scenario["plugin"], true);
         IPlugin plugin = (IPlugin)(pluginType.GetConstructor(new[] { typeof(string), typeof(string) }) != null
             ? Activator.CreateInstance(pluginType, (string)scenario["configuration"], null)
@@ -77,13 +87,12 @@ class Program
         Console.WriteLine("== Trace");
         services.Tracing.Lines.ForEach(Console.WriteLine);
         Console.WriteLine("== Requests executed");
-        service.ExecutedRequests.ForEach(r => Console.WriteLine(r.RequestName + " " + string.Join(", ", r.Parameters.Select(p => p.Key + "=" + Text(p.Value)))));
+        service.ExecutedRequests.Skip(requestsBefore).ToList().ForEach(r => Console.WriteLine(r.RequestName + " " + string.Join(", ", r.Parameters.Select(p => p.Key + "=" + Text(p.Value)))));
         Console.WriteLine("== Records afterwards");
         foreach (string entityName in service.EntityNames)
         {
             service.Records(entityName).ToList().ForEach(Print);
         }
-        return 0;
     }
 
     static void Print(Entity record)

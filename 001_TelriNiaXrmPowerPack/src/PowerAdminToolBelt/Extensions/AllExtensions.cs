@@ -64,7 +64,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
             var entityName = string.Empty;
 
             var rules = Config.GetRulesRepository();
-            rules.TryGetValue(ruleKey, out entityName);
+            rules.TryGetValue(ruleKey ?? string.Empty, out entityName);
             if (string.IsNullOrEmpty(entityName))
             {
                 return null;
