@@ -39,7 +39,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                 crmEvent.Trace($"Started Executing PerformAction Plugin at {DateTime.UtcNow}");
                 // Only query messages carry this parameter; anything else returns without touching
                 // the output.
-                if (context.InputParameters == null || !context.InputParameters.Contains("query")) return;
+                if (context.InputParameters == null || !context.InputParameters.Contains(Constants.Query)) return;
 
                 // Must run before the licence check, because it is what fills OrgId and OrgName.
                 var qry = GetQueryExpressionFromContext(context, service, crmEvent);

@@ -56,6 +56,8 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Helpers
 
                 using (HttpClient httpClient = new HttpClient())
                 {
+                    // Relative queries such as "Locations/..." are sent to the configured service address.
+                    httpClient.BaseAddress = new System.Uri(Constants.BingApiUrl);
                     // Blocks synchronously on the request because the callers are synchronous.
                     HttpResponseMessage httpResponse = httpClient.GetAsync(apiQuery).Result;
 
