@@ -121,8 +121,9 @@ class Program
     }
 
     /// <summary>
-    /// Numbers, text and flags are taken as they are; {"option": n}, {"date": "…"} and
-    /// {"entity": "…", "id": "…"} give an option value, a UTC date and a reference.
+    /// Numbers, text and flags are taken as they are, and text in the 8-4-4-4-12 form as an id;
+    /// {"option": n}, {"date": "…"} and {"entity": "…", "id": "…"} give an option value, a UTC date
+    /// and a reference.
     /// </summary>
     static object Value(JToken token)
     {
@@ -136,7 +137,9 @@ class Program
                 if (token["option"] != null) return new OptionSetValue((int)token["option"]);
                 if (token["date"] != null) return DateTime.Parse((string)token["date"], null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
                 return new EntityReference((string)token["entity"], (Guid)token["id"]);
-            default: return (string)token;
+            default:
+                Guid id;
+                return Guid.TryParseExact((string)token, "D", out id) ? (object)id : (string)token;
         }
     }
 }

@@ -13,9 +13,10 @@ namespace TelriNia.Xrm.PowerPack.Configuration
 {
 	/// <summary>
 	/// Clean-up run before a power pack's solution is removed. strParams is the JSON of a
-	/// CleanUpExtensionConfig: the power pack's activated workflows and processes (named with its
-	/// name first) are switched off, except the excluded ones, and its records in the configuration
-	/// entity are deleted. The answer carries the configured clean-up message.
+	/// CleanUpExtensionConfig: the activated workflows and processes of the solution named
+	/// powerPackName are switched off, except the excluded ones, and the records of the
+	/// configuration entity whose name starts with powerPackName are deleted. The answer carries
+	/// the configured clean-up message.
 	/// </summary>
 	[DataContract()]
 	public abstract class CleanupExtensionBase : POExtension
@@ -55,17 +56,20 @@ namespace TelriNia.Xrm.PowerPack.Configuration
 					config = (CleanUpExtensionConfig)new DataContractJsonSerializer(typeof(CleanUpExtensionConfig)).ReadObject(stream);
 				}
 
-				// category 0 is a workflow; every other category is a process
-				QueryExpression qeProcesses = new QueryExpression("workflow");
-				qeProcesses.ColumnSet = new ColumnSet("name", "category");
-				qeProcesses.Criteria.AddCondition("name", ConditionOperator.BeginsWith, config.powerPackName);
-				qeProcesses.Criteria.AddCondition("type", ConditionOperator.Equal, 1);
-				qeProcesses.Criteria.AddCondition("statecode", ConditionOperator.Equal, 1);
-				foreach (Entity process in svc.RetrieveMultiple(qeProcesses).Entities)
+				QueryExpression qeSolution = new QueryExpression("solution");
+				qeSolution.Criteria.AddCondition("uniquename", ConditionOperator.Equal, config.powerPackName);
+				Guid solutionId = svc.RetrieveMultiple(qeSolution).Entities.Single().Id;
+
+				// component type 29 is a process; its category 0 is a workflow, every other category a process
+				QueryExpression qeComponents = new QueryExpression("solutioncomponent");
+				qeComponents.ColumnSet = new ColumnSet("objectid");
+				qeComponents.Criteria.AddCondition("solutionid", ConditionOperator.Equal, solutionId);
+				qeComponents.Criteria.AddCondition("componenttype", ConditionOperator.Equal, 29);
+				foreach (Entity component in svc.RetrieveMultiple(qeComponents).Entities)
 				{
-					OptionSetValue category = process.GetAttributeValue<OptionSetValue>("category");
-					string[] astrExcluded = (category == null || category.Value == 0) ? m_astrExcludedWorkflows : m_astrExcludedProcesses;
-					if (astrExcluded.Contains(process.GetAttributeValue<string>("name")))
+					Entity process = svc.Retrieve("workflow", component.GetAttributeValue<Guid>("objectid"), new ColumnSet("name", "category", "statecode"));
+					string[] astrExcluded = process.GetAttributeValue<OptionSetValue>("category").Value == 0 ? m_astrExcludedWorkflows : m_astrExcludedProcesses;
+					if (process.GetAttributeValue<OptionSetValue>("statecode").Value != 1 || astrExcluded.Contains(process.GetAttributeValue<string>("name")))
 					{
 						continue;
 					}

@@ -249,7 +249,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                                         // leaves the record already updated for this step.
                                                         ProcessConfigurationRecord(step, cnfg, svc, tracer);
 
-                                                        var mode = diagnosticMode ? "onLog" : "";
+                                                        var mode = diagnosticMode ? @"onLog=""onLog""" : "";
                                                         var strXML = @"<configuration loggerOff=""false"" " + mode +
                                                         @"><loggingControl enabled=""true"" tracing=""Off"" messageLogging=""Off"" messageLogMaxSize=""2147483647""><componentFilter name=""All"" enabled=""true"" childTracingEnabled=""false""/><loggingFilter customCategory="""" severity=""All"" logAllMessages=""true""/></loggingControl></configuration>";
 
