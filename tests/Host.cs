@@ -28,6 +28,16 @@ namespace TelriNia.Xrm.Tests
             return Service.Create(record);
         }
 
+        /// <summary>A port of 127.0.0.1 that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         public void Run(IPlugin plugin)
         {
             plugin.Execute(Services);

@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using RegistrationService;
 using TelriNia.Xrm.PowerPack.RegistrationService;
@@ -13,10 +11,7 @@ namespace TelriNia.Xrm.Tests
         [Fact]
         public void EveryCallReachesTheRegistrationServiceAndItsRefusalReachesTheCaller()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Host.FreePort();
             using (var server = new RegistrationServer(port))
             {
                 var client = new RegisterClient(new BasicHttpBinding(), new EndpointAddress(server.Address));

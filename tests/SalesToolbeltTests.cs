@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using BingMaps;
 using Microsoft.Xrm.Sdk;
@@ -22,10 +20,7 @@ namespace TelriNia.Xrm.Tests
     {
         public BingMapsFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Host.FreePort();
             Server = new BingMapsServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "places.json"));
             Environment.SetEnvironmentVariable("BING_MAPS_API_URL", "http://127.0.0.1:" + port + "/REST/v1/");
         }
