@@ -15,7 +15,7 @@ namespace CrmServer
         private static readonly Dictionary<ConditionOperator, string> Operators = new Dictionary<ConditionOperator, string>
         {
             { ConditionOperator.Equal, "eq" }, { ConditionOperator.NotEqual, "ne" }, { ConditionOperator.In, "in" },
-            { ConditionOperator.BeginsWith, "begins-with" }, { ConditionOperator.Null, "null" }, { ConditionOperator.NotNull, "not-null" },
+            { ConditionOperator.BeginsWith, "begins-with" }, { ConditionOperator.NotNull, "not-null" },
             { ConditionOperator.OlderThanXDays, "olderthan-x-days" }, { ConditionOperator.OlderThanXWeeks, "olderthan-x-weeks" },
             { ConditionOperator.OlderThanXMonths, "olderthan-x-months" }, { ConditionOperator.OlderThanXYears, "olderthan-x-years" }
         };

@@ -86,9 +86,7 @@ namespace CrmServer
                     ? rows.OrderBy(r => Normalize(r.Contains(o.AttributeName) ? r[o.AttributeName] : null), ValueComparer.Instance)
                     : rows.OrderByDescending(r => Normalize(r.Contains(o.AttributeName) ? r[o.AttributeName] : null), ValueComparer.Instance);
             }
-            var list = rows.ToList();
-            if (qe.TopCount.HasValue) list = list.Take(qe.TopCount.Value).ToList();
-            return new EntityCollection(list.Select(r => Select(r, qe.ColumnSet)).ToList()) { EntityName = qe.EntityName };
+            return new EntityCollection(rows.Select(r => Select(r, qe.ColumnSet)).ToList()) { EntityName = qe.EntityName };
         }
 
         public OrganizationResponse Execute(OrganizationRequest request)
@@ -245,7 +243,6 @@ namespace CrmServer
                 case ConditionOperator.In: return value != null && values.Any(v => ValueComparer.Instance.Compare(value, v) == 0);
                 case ConditionOperator.BeginsWith:
                     return value is string && ((string)value).StartsWith(Convert.ToString(values[0]), StringComparison.OrdinalIgnoreCase);
-                case ConditionOperator.Null: return value == null;
                 case ConditionOperator.NotNull: return value != null;
                 case ConditionOperator.OlderThanXDays: return OlderThan(value, DateTime.UtcNow.AddDays(-Convert.ToInt32(values[0])));
                 case ConditionOperator.OlderThanXWeeks: return OlderThan(value, DateTime.UtcNow.AddDays(-7 * Convert.ToInt32(values[0])));

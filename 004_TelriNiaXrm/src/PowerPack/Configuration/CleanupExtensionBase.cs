@@ -28,8 +28,8 @@ namespace TelriNia.Xrm.PowerPack.Configuration
 
 		protected CleanupExtensionBase(string[] excludedWorkflows, string[] excludedProcesses)
 		{
-			m_astrExcludedWorkflows = excludedWorkflows ?? new string[0];
-			m_astrExcludedProcesses = excludedProcesses ?? new string[0];
+			m_astrExcludedWorkflows = excludedWorkflows;
+			m_astrExcludedProcesses = excludedProcesses;
 		}
 
 		[DataMember()]
