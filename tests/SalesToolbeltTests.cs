@@ -7,6 +7,7 @@ using BingMaps;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins;
+using TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Helpers;
 using TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Models;
 using Xunit;
 
@@ -73,8 +74,9 @@ namespace TelriNia.Xrm.Tests
 
             var found = Nearby(host, 47.64, -122.13, 10);
 
-            Assert.Equal(new[] { "1 microsoft way", "500 108th ave ne" }, found.Select(a => (string)a["address1_line1"]).OrderBy(n => n));
-            var account = found.Single(a => (string)a["name"] == "1 microsoft way");
+            Assert.Equal(new[] { "1 Microsoft Way", "500 108th Ave NE" }, found.Select(a => (string)a["address1_line1"]).OrderBy(n => n));
+            var account = found.Single(a => (string)a["name"] == "1 MICROSOFT WAY");
+            Assert.Equal("98052", account["address1_postalcode"]);
             Assert.InRange((double)account["Traveldistance"], 0.5, 1.0);
             Assert.True((double)account["Travelduration"] > 0);
             Assert.Equal(47.6423, account["Latitude"]);
@@ -88,8 +90,8 @@ namespace TelriNia.Xrm.Tests
 
             var found = Nearby(host, 47.64, -122.13, 1000);
 
-            Assert.Equal("15255 ne 40th st", found.Single()["address1_line1"]);
-            Assert.DoesNotContain(_bing.Server.Requests, r => r.Contains("pioneer") || r.Contains("98 main"));
+            Assert.Equal("15255 NE 40th St", found.Single()["address1_line1"]);
+            Assert.DoesNotContain(_bing.Server.Requests, r => r.Contains("Pioneer") || r.Contains("98 Main"));
         }
 
         [Fact]
@@ -99,7 +101,19 @@ namespace TelriNia.Xrm.Tests
 
             var found = Nearby(host, 47.6423, -122.1391, 10);
 
-            Assert.Equal("15255 ne 40th st", found.Single()["address1_line1"]);
+            Assert.Equal("15255 NE 40th St", found.Single()["address1_line1"]);
+        }
+
+        [Fact]
+        public void AnAccountTheServiceCannotFindIsLeftOutAndReservedCharactersReachIt()
+        {
+            var host = WithAccounts(("2 Nowhere Rd", "98052", "United States"));
+            host.Add("account", ("name", "Lake"), ("address1_line1", "1 Lake St #200"), ("address1_city", "Kirkland"), ("address1_postalcode", "98033"), ("address1_country", "US"));
+
+            var found = Nearby(host, 47.64, -122.13, 20);
+
+            Assert.Equal("1 Lake St #200", found.Single()["address1_line1"]);
+            Assert.Contains(_bing.Server.Requests, r => r.Contains("locality=Kirkland&postalCode=98033&addressLine=1 Lake St #200&key=key"));
         }
 
         private static RouteOptimizationRequest Route(int count)
@@ -124,7 +138,7 @@ namespace TelriNia.Xrm.Tests
 
             Assert.Equal(3, records.Count);
             Assert.Equal(new[] { 1, 2, 3 }, records.Select(r => (int)r[Constants.AccountOrigin]));
-            Assert.Equal(new[] { 3, 2, 1 }, records.Select(r => (int)r[Constants.AccountDestination]));
+            Assert.Equal(new[] { 2, 3, 4 }, records.Select(r => (int)r[Constants.AccountDestination]));
             Assert.All(records, r => Assert.Equal("0,1,2,3", r[Constants.AccountRoutePath]));
             Assert.All(records, r => Assert.Equal("3", r[Constants.AccountsCount]));
             Assert.InRange((double)records[0][Constants.AccountDistance], 30, 45);
@@ -134,6 +148,25 @@ namespace TelriNia.Xrm.Tests
             string sent = _bing.Server.Requests.Single();
             Assert.Contains("wp.0=47.64,-122.13&wp.1=1 Microsoft Way", sent);
             Assert.Contains("&wp.3=400 Broad St, Seattle, WA 98109&wp.4=47.64,-122.13&key=key", sent);
+        }
+
+        [Fact]
+        public void ARouteAddressIsSentWholeAndAnUnknownOneIsRefused()
+        {
+            var request = Route(1);
+            request.ListOfAccounts[0].fulladdress = "1 Lake St #200, Kirkland, WA 98033";
+
+            Assert.Single(request.GetRoute(Constants.sproutintel_routeoptimizationaccountid));
+            request.ListOfAccounts[0].fulladdress = "2 Nowhere Rd";
+            Assert.Equal(Constants.RouteNotFound, Assert.Throws<Exception>(() => request.GetRoute(Constants.sproutintel_routeoptimizationaccountid)).Message);
+        }
+
+        [Fact]
+        public void ARequestKeepsItsAccentedNames()
+        {
+            var request = JSONSerialization.DeSerializeJson<PerformActionRequest>("{\"ListOfAccounts\":[{\"name\":\"Café Müller\"}]}");
+
+            Assert.Equal("Café Müller", request.ListOfAccounts[0].name);
         }
 
         [Fact]

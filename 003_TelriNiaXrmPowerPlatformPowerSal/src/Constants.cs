@@ -29,6 +29,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
         public const string RouteOptimizationEntitys = "Creating the route optimization records";
         public const string CreatingEntities = "Creating the record of ";
         public const string MaxNoOfAccounts = "A route can be optimized for at most 25 accounts.";
+        public const string RouteNotFound = "No route was found through the accounts.";
         #endregion
 
         #region Query and response

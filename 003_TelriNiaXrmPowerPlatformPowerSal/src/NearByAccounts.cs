@@ -38,6 +38,9 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
             // This reverse-geocodes the requester's coordinates to find the postal code and
             // country used to prefilter accounts.
             Location locationData = Utility.GetBingMapsApiLocationResponse("Locations/" + _request.Latitude.ToString() + "," + _request.Longitude.ToString() + "?key=" + _request.BingMapsKey);
+            // No location for the requester's point means no account can be matched to it.
+            if (locationData == null)
+                return new List<Entity>();
             string PostalCode = locationData.Address.PostalCode;
             string CountryRegion = locationData.Address.CountryRegion;
             string CountryRegionIso2 = locationData.Address.CountryRegionIso2;
@@ -80,37 +83,41 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                         NearByAccountsResponse data = new NearByAccountsResponse
                         {
                             Id = ent.GetAttributeValue<System.Guid>("accountid"),
-                            Name = (ent.GetAttributeValue<string>("name") ?? "").ToLower(),
-                            Telephone1 = (ent.GetAttributeValue<string>("telephone1") ?? "").ToLower(),
-                            Emailaddress1 = (ent.GetAttributeValue<string>("emailaddress1") ?? "").ToLower(),
-                            Address1_city= (ent.GetAttributeValue<string>("address1_city") ?? "").ToLower(),
-                            Address1_line1 = (ent.GetAttributeValue<string>("address1_line1") ?? "").ToLower(),
-                            Address1_postofficebox = (ent.GetAttributeValue<string>("address1_postalcode") ?? "").ToLower(),
-                            Address1_stateorprovince = (ent.GetAttributeValue<string>("address1_stateorprovince") ?? "").ToLower(),
-                            Address1_country = (ent.GetAttributeValue<string>("address1_country") ?? "").ToLower()
+                            Name = (ent.GetAttributeValue<string>("name") ?? ""),
+                            Telephone1 = (ent.GetAttributeValue<string>("telephone1") ?? ""),
+                            Emailaddress1 = (ent.GetAttributeValue<string>("emailaddress1") ?? ""),
+                            Address1_city= (ent.GetAttributeValue<string>("address1_city") ?? ""),
+                            Address1_line1 = (ent.GetAttributeValue<string>("address1_line1") ?? ""),
+                            Address1_postofficebox = (ent.GetAttributeValue<string>("address1_postalcode") ?? ""),
+                            Address1_stateorprovince = (ent.GetAttributeValue<string>("address1_stateorprovince") ?? ""),
+                            Address1_country = (ent.GetAttributeValue<string>("address1_country") ?? "")
                         };
 
                         // This builds a structured geocode query from whichever address parts are
-                        // present. Each part is lowercased and followed by a comma. A record with
-                        // no address fields still produces a query that contains only the key.
-                        string str = "Locations/";
+                        // present. Each part is encoded and followed by '&'. A record with no
+                        // address fields still produces a query that contains only the key.
+                        string str = "Locations?";
                         if (!string.IsNullOrWhiteSpace(data.Address1_country))
                         {
-                            str += "countryRegion=" + data.Address1_country + ",";
+                            str += "countryRegion=" + System.Uri.EscapeDataString(data.Address1_country) + "&";
                         }
                         if (!string.IsNullOrWhiteSpace(data.Address1_stateorprovince))
                         {
-                            str += "adminDistrict=" + data.Address1_stateorprovince + ",";
+                            str += "adminDistrict=" + System.Uri.EscapeDataString(data.Address1_stateorprovince) + "&";
+                        }
+                        if (!string.IsNullOrWhiteSpace(data.Address1_city))
+                        {
+                            str += "locality=" + System.Uri.EscapeDataString(data.Address1_city) + "&";
                         }
                         if (!string.IsNullOrWhiteSpace(data.Address1_postofficebox))
                         {
-                            str += "postalCode=" + data.Address1_postofficebox + ",";
+                            str += "postalCode=" + System.Uri.EscapeDataString(data.Address1_postofficebox) + "&";
                         }
                         if (!string.IsNullOrWhiteSpace(data.Address1_line1))
                         {
-                            str += "addressLine=" + data.Address1_line1 + ",";
+                            str += "addressLine=" + System.Uri.EscapeDataString(data.Address1_line1) + "&";
                         }
-                        str += "?key=" + _request.BingMapsKey;
+                        str += "key=" + _request.BingMapsKey;
 
                         _tracingService?.Trace("Setting Geo Data");
                         // This makes one geocode call and, if that succeeds, one route call for
@@ -141,7 +148,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
             account["emailaddress1"] = data.Emailaddress1;
             account["address1_city"] = data.Address1_city;
             account["address1_line1"] = data.Address1_line1;
-            account["address1_postofficebox"] = data.Address1_postofficebox;
+            account["address1_postalcode"] = data.Address1_postofficebox;
             account["address1_stateorprovince"] = data.Address1_stateorprovince;
             account["address1_country"] = data.Address1_country;
             // These keys are not account attributes. They only carry the computed values back to

@@ -89,6 +89,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                                 // Any exception thrown here skips both actions and reaches the
                                 // catch in Execute.
                                 LicenseKeyStatus.ValidateKeyGetExpirationDate(RequestObj.LicenseKey, OrgId, OrgName, ProductName);
+                                Accounts = null;
                                 if (RequestObj.ActionType == Constants.NearbyAccounts)
                                 {
                                     Accounts = PerformNearByAccountsAction(RequestObj, service, crmEvent);

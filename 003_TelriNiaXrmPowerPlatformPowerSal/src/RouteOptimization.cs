@@ -38,7 +38,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                 {
                     // IndexOf returns the first match, so a duplicate account reuses the earlier
                     // waypoint number instead of its own position.
-                    BingMapsURLParameters += string.Format(Constants.BingParametersConcat, request.ListOfAccounts.IndexOf(account) + 1, account.fulladdress);
+                    BingMapsURLParameters += string.Format(Constants.BingParametersConcat, request.ListOfAccounts.IndexOf(account) + 1, Uri.EscapeDataString(account.fulladdress));
                 }
                 // Destination number is Count + 1; with 3 accounts the stops run 1 to 3 and the
                 // return leg to the start is 4.
@@ -49,6 +49,8 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                     tracer.Trace("Bing Maps API Url: " + Constants.BingApiUrl + BingMapsURLParameters);
 
                 var optimizedRoute = Utility.GetBingMapsApiRouteResponse(BingMapsApiUrl);
+                if (optimizedRoute == null)
+                    throw new Exception(Constants.RouteNotFound);
                 if (tracer != null)
                     tracer.Trace($"{Constants.RoutePath}");
                 string routePath = string.Empty;
@@ -85,9 +87,9 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                     entity.Attributes.Add(Constants.AccountTelephone, account.telephone1);
                     entity.Attributes.Add(Constants.AccountFullAddress, account.fulladdress);
                     entity.Attributes.Add(Constants.AccountOrigin, request.ListOfAccounts.IndexOf(account) + 1);
-                    // Counts down from the end; with 3 accounts the origins are 1, 2, 3 and the
-                    // destinations 3, 2, 1.
-                    entity.Attributes.Add(Constants.AccountDestination, request.ListOfAccounts.Count - request.ListOfAccounts.IndexOf(account));
+                    // Each leg runs to the next waypoint; with 3 accounts the origins are 1, 2, 3 and
+                    // the destinations 2, 3, 4, the last being the return to the start.
+                    entity.Attributes.Add(Constants.AccountDestination, request.ListOfAccounts.IndexOf(account) + 2);
                     routeOptimizationEntites.Add(entity);
 
                 }

@@ -1,5 +1,5 @@
 // Stand-in for the Bing Maps REST service: HTTP on 127.0.0.1, answering Locations (by point, and
-// by the "name=value," address path), Routes/Driving through waypoints and Routes/DistanceMatrix
+// by the structured address query), Routes/Driving through waypoints and Routes/DistanceMatrix
 // from a small places file, with distances computed from the coordinates. A request without a key
 // is refused with 401, as the service refuses it.
 using System;
@@ -80,9 +80,9 @@ namespace BingMaps
                     status = 401;
                     body = Error(401, "Access was denied. A key is required.");
                 }
-                else if (path.StartsWith("/REST/v1/Locations/"))
+                else if (path.StartsWith("/REST/v1/Locations"))
                 {
-                    body = Resources(Locate(path.Substring("/REST/v1/Locations/".Length)));
+                    body = Resources(Locate(path.Substring("/REST/v1/Locations".Length).TrimStart('/'), query));
                 }
                 else if (path == "/REST/v1/Routes/DistanceMatrix")
                 {
@@ -109,10 +109,10 @@ namespace BingMaps
         }
 
         /// <summary>
-        /// "lat,lon" finds the nearest place's address; "countryRegion=…,adminDistrict=…,postalCode=…,
-        /// addressLine=…," finds the place whose parts all match.
+        /// "lat,lon" finds the nearest place's address; the query's countryRegion, adminDistrict,
+        /// locality, postalCode and addressLine find the place whose parts all match.
         /// </summary>
-        private string Locate(string what)
+        private string Locate(string what, System.Collections.Specialized.NameValueCollection query)
         {
             double[] point = Point(what);
             if (point != null)
@@ -120,9 +120,8 @@ namespace BingMaps
                 var nearest = _places.OrderBy(p => Distance(point, new[] { p.Latitude, p.Longitude })).First();
                 return Location(point, nearest);
             }
-            var parts = what.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(new[] { '=' }, 2))
-                .Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1].Trim());
-            var match = _places.FirstOrDefault(p => parts.All(part => Fits(p, part.Key, part.Value)));
+            var parts = query.AllKeys.Where(k => k != "key").ToList();
+            var match = _places.FirstOrDefault(p => parts.All(part => Fits(p, part, query[part])));
             return match == null ? null : Location(new[] { match.Latitude, match.Longitude }, match);
         }
 

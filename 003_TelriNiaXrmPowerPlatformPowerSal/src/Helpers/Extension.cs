@@ -37,15 +37,14 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Helpers
             long offset = 0;
 
             // An index of 0 means the sign leads the number, as in a date before 1970, so it is
-            // not treated as an offset below.
+            // not treated as an offset below; the last '-' is the offset's, if there is one.
             int signIndexAfterEpoch = jsonInput.IndexOf("+");
-            int signIndexBeforeEpoch = jsonInput.IndexOf("-");
+            int signIndexBeforeEpoch = jsonInput.LastIndexOf("-");
 
             if (signIndexAfterEpoch > 0)
             {
                 baseTime = long.Parse(jsonInput.Substring(0, signIndexAfterEpoch));
-                // "+0100" parses to 100, and dividing by 100 gives 1 hour. Minutes in the offset
-                // are dropped by the integer division, so "+0530" gives 5.
+                // "+0100" parses to 100, and dividing by 100 gives 1 hour.
                 offset = long.Parse(jsonInput.Substring(signIndexAfterEpoch)) / 100;
             }
             else if (signIndexBeforeEpoch > 0)
@@ -62,9 +61,9 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Helpers
             }
 
 
-            // The offset hours are added to the UTC result. For "1000+0100" the result is
-            // 1970-01-01 01:00:01 UTC.
-            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(baseTime).AddHours(offset);
+            // The milliseconds are already UTC, so the offset only names the writer's zone. For
+            // "1000+0100" the result is 1970-01-01 00:00:01 UTC.
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(baseTime);
         }
     }
 }

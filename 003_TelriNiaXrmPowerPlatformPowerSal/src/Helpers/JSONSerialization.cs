@@ -46,9 +46,9 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Helpers
                     DateTimeFormat = new System.Runtime.Serialization.DateTimeFormat("yyyy-MM-dd'T'HH:mm:ss")
                 });
 
-                // Input is encoded as ASCII, so any non-ASCII character becomes '?' before
-                // parsing.
-                var ms = new MemoryStream(Encoding.ASCII.GetBytes(input));
+                // Input is encoded as UTF-8, which the serializer reads, so non-ASCII characters
+                // are kept.
+                var ms = new MemoryStream(Encoding.UTF8.GetBytes(input));
                 return (T)obj.ReadObject(ms);
             }
             catch

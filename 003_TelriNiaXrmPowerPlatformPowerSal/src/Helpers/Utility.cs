@@ -22,10 +22,9 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Helpers
         /// <returns>Response from the api call.</returns>
         public static Location GetBingMapsApiLocationResponse(string Url)
         {
-            // GetResponse returns null when the request fails or finds nothing, so dereferencing
-            // ResourceSets then throws. The result is null when the first resource is not a
-            // Location.
-            return GetResponse(Url).ResourceSets.First().Resources.First() as Location;
+            // The result is null when the request fails or finds nothing, or when the first
+            // resource is not a Location.
+            return GetResponse(Url)?.ResourceSets.First().Resources.First() as Location;
         }
 
         /// <summary>
@@ -35,9 +34,9 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins.Helpers
         /// <returns>Response from the api call.</returns>
         public static Route GetBingMapsApiRouteResponse(string Url)
         {
-            // Same null behaviour as above. The result is null when the first resource is not a
-            // Route.
-            return GetResponse(Url).ResourceSets.First().Resources.First() as Route;
+            // Same null behaviour as above. The result is also null when the first resource is not
+            // a Route.
+            return GetResponse(Url)?.ResourceSets.First().Resources.First() as Route;
         }
 
         /// <summary>
