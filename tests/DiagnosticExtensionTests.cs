@@ -23,7 +23,7 @@ namespace TelriNia.Xrm.Tests
 
         private Guid Step(string name, string entity, string message, string secureConfig)
         {
-            var filter = _host.Add("sdkmessagefilter", ("name", message));
+            var filter = _host.Add("sdkmessagefilter", ("name", message), ("primaryobjecttypecode", entity));
             var step = new Entity("sdkmessageprocessingstep")
             {
                 ["name"] = name,
@@ -32,7 +32,7 @@ namespace TelriNia.Xrm.Tests
             };
             if (secureConfig != null)
             {
-                var config = _host.Add("sdkmessageprocessingstepsecureconfig", ("asyncautodeleteincoming", entity), ("secureconfig", secureConfig));
+                var config = _host.Add("sdkmessageprocessingstepsecureconfig", ("secureconfig", secureConfig));
                 step["sdkmessageprocessingstepsecureconfigid"] = new EntityReference("sdkmessageprocessingstepsecureconfig", config);
             }
             return _host.Service.Create(step);
@@ -62,6 +62,7 @@ namespace TelriNia.Xrm.Tests
             var create = Step("Account create", "account", "Create", "");
             var update = Step("Contact update", "contact", "Update", "");
             Step("Excluded", "", "", "");
+            Step("Lead create", "lead", "Create", null);
             _host.Add("pp_configuration", ("pp_name", "StepDefinition"), ("pp_value", StepJson(update, "Contact update", "contact", "Update", true)));
 
             string json = _host.RunExtension(Extension, "PR|" + Config);
@@ -69,12 +70,12 @@ namespace TelriNia.Xrm.Tests
             Assert.Contains("\"ConfigurationExists\":true", json);
             Assert.Contains("\"Success\":true", json);
             var steps = Steps(json, 0, 0);
-            Assert.Equal(new[] { "Account create", "Contact update" }, steps.Select(s => (string)s["Name"]));
+            Assert.Equal(new[] { "Account create", "Contact update", "Lead create" }, steps.Select(s => (string)s["Name"]));
             Assert.False((bool)steps[0]["IsDiagnosticMode"]);
             Assert.True((bool)steps[1]["IsDiagnosticMode"]);
             Assert.Equal("contact", steps[1]["EntityLogicalName"]);
             Assert.Equal("Update", steps[1]["MessageName"]);
-            Assert.Equal(3, Steps(json, 0, 1).Length);
+            Assert.Equal(4, Steps(json, 0, 1).Length);
         }
 
         [Fact]
@@ -92,12 +93,14 @@ namespace TelriNia.Xrm.Tests
         public void InitialisingListsTheStepsWithTheAssemblyDefault()
         {
             var update = Step("Contact update", "contact", "Update", "");
+            Step("Lead create", "lead", "Create", null);
             _host.Add("pp_configuration", ("pp_name", "StepDefinition"), ("pp_value", StepJson(update, "Contact update", "contact", "Update", true)));
 
             string json = _host.RunExtension(Extension, "UD");
 
             Assert.Contains("\"Success\":true", json);
-            Assert.False((bool)Steps(json, 0, 0).Single()["IsDiagnosticMode"]);
+            Assert.All(Steps(json, 0, 0), s => Assert.False((bool)s["IsDiagnosticMode"]));
+            Assert.Equal("lead", Steps(json, 0, 0)[1]["EntityLogicalName"]);
         }
 
         [Fact]
@@ -107,21 +110,24 @@ namespace TelriNia.Xrm.Tests
             var withOnLog = Step("Contact update", "contact", "Update", "<configuration loggerOff=\"false\" onLog=\"\"><loggingControl /></configuration>");
             var without = Step("Lead create", "lead", "Create", "<configuration loggerOff=\"false\"><loggingControl /></configuration>");
             var none = Step("Task create", "task", "Create", null);
+            var declared = Step("Task update", "task", "Update", "<?xml version=\"1.0\"?><configuration loggerOff=\"false\" />");
             _host.Add("pp_configuration", ("pp_name", "StepDefinition"), ("pp_value", StepJson(withOnLog, "Contact update", "contact", "Update", false)));
             string assemblies = "[{\"Name\":\"\",\"IsDiagnosticMode\":false,\"Plugins\":[{\"Id\":\"" + _pluginType + "\",\"Name\":\"\",\"Steps\":[" +
                 StepJson(empty, "Account create", "account", "Create", true) + "," + StepJson(withOnLog, "Contact update", "contact", "Update", true) + "," +
-                StepJson(without, "Lead create", "lead", "Create", true) + "," + StepJson(none, "Task create", "task", "Create", true) + "]}]}]";
+                StepJson(without, "Lead create", "lead", "Create", true) + "," + StepJson(none, "Task create", "task", "Create", true) + "," +
+                StepJson(declared, "Task update", "task", "Update", true) + "]}]}]";
 
             string json = _host.RunExtension(Extension, "UA|" + assemblies + "|" + Config);
 
             Assert.Contains("\"Success\":true", json);
             var stored = _host.Service.Records("pp_configuration").Select(r => (string)r["pp_value"]).ToList();
-            Assert.Equal(4, stored.Count);
+            Assert.Equal(5, stored.Count);
             Assert.Contains(StepJson(withOnLog, "Contact update", "contact", "Update", true), stored);
             Assert.StartsWith(OnTemplateStart, SecureConfig(empty));
             Assert.Equal("<configuration loggerOff=\"false\" onLog=\"onLog\"><loggingControl /></configuration>", SecureConfig(withOnLog));
-            Assert.Equal("<configuration loggerOff=\"false\"><loggingControl /></configuration>", SecureConfig(without));
+            Assert.Equal("<configuration loggerOff=\"false\" onLog=\"onLog\"><loggingControl /></configuration>", SecureConfig(without));
             Assert.StartsWith(OnTemplateStart, SecureConfig(none));
+            Assert.Equal("<configuration loggerOff=\"false\" onLog=\"onLog\" />", SecureConfig(declared));
         }
 
         [Theory]

@@ -19,14 +19,14 @@ namespace TelriNia.Xrm.Common
 		public abstract string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc);
 
 		/// <summary>
-		/// Splits "a=1&amp;b=2" into {a:1, b:2}. A pair without '=' throws on x[1], and a repeated
-		/// key throws in ToDictionary.
+		/// Splits "a=1&amp;b=2" into {a:1, b:2}. A pair without '=' gets an empty value, and a
+		/// repeated key throws in ToDictionary.
 		/// </summary>
 		protected static Dictionary<string,string> ParseInput( string strParams )
 		{
 			return strParams.Split( '&' )
 				.Select( x => x.Split( '=' ) )
-				.ToDictionary( x => x[ 0 ], x => x[ 1 ] );
+				.ToDictionary( x => x[ 0 ], x => x.Length > 1 ? x[ 1 ] : string.Empty );
 		}
 
 		/// <summary>

@@ -345,10 +345,10 @@ namespace TelriNia.Xrm.PowerPack.Registration
                         {
                             foreach (Entity stepEntity in entityStepCollection.Entities)
                             {
-                                // Each step must reference a secure config and a message filter. A
-                                // step without either makes GetAttributeValue return null, and the
-                                // .Id access throws.
-                                var entity = svc.Retrieve("sdkmessageprocessingstepsecureconfig", stepEntity.GetAttributeValue<EntityReference>("sdkmessageprocessingstepsecureconfigid").Id, new ColumnSet(new string[] { "asyncautodeleteincoming" })).GetAttributeValue<string>("asyncautodeleteincoming");
+                                // The step's entity is its message filter's primary entity. A step
+                                // without a message filter makes GetAttributeValue return null, and
+                                // the .Id access throws.
+                                var entity = svc.Retrieve("sdkmessagefilter", stepEntity.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
                                 var name = svc.Retrieve("sdkmessagefilter", stepEntity.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
 
                                 var skipStep = false;
@@ -370,9 +370,9 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                 var step = new Step();
                                 step.Id = stepEntity.Id;
                                 step.Name = stepEntity.GetAttributeValue<string>("name");
-                                // This repeats the retrievals from lines 281 and 282, so every
-                                // step costs four Retrieve calls.
-                                step.EntityLogicalName = svc.Retrieve("sdkmessageprocessingstepsecureconfig", stepEntity.GetAttributeValue<EntityReference>("sdkmessageprocessingstepsecureconfigid").Id, new ColumnSet(new string[] { "asyncautodeleteincoming" })).GetAttributeValue<string>("asyncautodeleteincoming");
+                                // This repeats the message name's retrieval from above, so every
+                                // step costs three Retrieve calls.
+                                step.EntityLogicalName = entity;
                                 step.MessageName = svc.Retrieve("sdkmessagefilter", stepEntity.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
                                 // InitializeAssemblyMetadata always takes the assembly default and
                                 // ignores stored records. RetrieveMetadata prefers the stored
@@ -478,22 +478,22 @@ namespace TelriNia.Xrm.PowerPack.Registration
                         doc.XmlResolver = null;
                         doc.LoadXml(xml);
 
-                        // This updates onLog only where it is already present on a first node
-                        // named "configuration". A missing attribute is not added in that case.
-                        if (doc.DocumentElement.ParentNode.FirstChild.Name == ("configuration") && doc.DocumentElement.ParentNode.FirstChild.Attributes["onLog"] != null)
-                            doc.DocumentElement.ParentNode.FirstChild.Attributes["onLog"].Value = isDiagnosticMode ? "onLog" : "";
+                        // This updates onLog where it is already present on the root element
+                        // named "configuration".
+                        if (doc.DocumentElement.Name == ("configuration") && doc.DocumentElement.Attributes["onLog"] != null)
+                            doc.DocumentElement.Attributes["onLog"].Value = isDiagnosticMode ? "onLog" : "";
 
-                        // This branch runs when the document's first child is not named
-                        // "configuration", for example an XML declaration or a comment.
-                        if ((doc.DocumentElement.ParentNode.FirstChild.Name != ("configuration")))
+                        // This branch runs when the root element is not named "configuration", or
+                        // has no onLog attribute yet, which is then added.
+                        if ((doc.DocumentElement.Name != ("configuration")) || doc.DocumentElement.Attributes["onLog"] == null)
                         {
-                            if (doc.DocumentElement.ParentNode.FirstChild.Attributes["onLog"] != null)
-                                doc.DocumentElement.ParentNode.FirstChild.Attributes["onLog"].Value = isDiagnosticMode ? "onLog" : "";
+                            if (doc.DocumentElement.Attributes["onLog"] != null)
+                                doc.DocumentElement.Attributes["onLog"].Value = isDiagnosticMode ? "onLog" : "";
                             else
                             {
                                 XmlAttribute onLog = doc.CreateAttribute("onLog");
                                 onLog.Value = isDiagnosticMode ? "onLog" : "";
-                                var node1 = doc.DocumentElement.ParentNode.FirstChild.Attributes.Append(onLog);
+                                var node1 = doc.DocumentElement.Attributes.Append(onLog);
                             }
                         }
                         // The edited document replaces the default template, so the value written
@@ -625,7 +625,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                         {
                             foreach (Entity stepEntity in entityStepCollection.Entities)
                             {
-                                var entity = svc.Retrieve("sdkmessageprocessingstepsecureconfig", stepEntity.GetAttributeValue<EntityReference>("sdkmessageprocessingstepsecureconfigid").Id, new ColumnSet(new string[] { "asyncautodeleteincoming" })).GetAttributeValue<string>("asyncautodeleteincoming");
+                                var entity = svc.Retrieve("sdkmessagefilter", stepEntity.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
                                 var name = svc.Retrieve("sdkmessagefilter", stepEntity.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
 
                                 var skipStep = false;
