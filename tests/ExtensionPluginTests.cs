@@ -16,7 +16,7 @@ namespace TelriNia.Xrm.Tests
         public void InitializeReturnsTheAdminToolbeltAppLink()
         {
             var host = new Host();
-            var appId = host.Add("appmodule", ("appmoduleidunique", "/Apps/uniquename/poatb_PowerAdminToolbelt"));
+            var appId = host.Add("appmodule", ("uniquename", "poatb_PowerAdminToolbelt"));
 
             Assert.Equal("https://contoso.crm.example/main.aspx?appid=" + appId, host.RunExtension(BulkDelete, "methodName=Initialize"));
         }

@@ -202,7 +202,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
             
             // Create the query to find delete jobs.
             QueryExpression qe = new QueryExpression("asyncoperation");
-            qe.ColumnSet = new ColumnSet("statecode");
+            qe.ColumnSet = new ColumnSet("name", "statecode", "fetchxml");
             qe.Criteria.FilterOperator = LogicalOperator.And;
             FilterExpression fe = new FilterExpression();
             ConditionExpression c = new ConditionExpression();
@@ -225,9 +225,10 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
             else if (config.Duration != ConvertQueryToDuration(entityColl.Entities[0]))
             {
                 // DeleteJob replaces the shared result field, and the caller keeps writing to that
-                // new object.
+                // new object. A job that could not be deleted counts as existing, so no second
+                // job is created beside it.
                 var delecteJob = DeleteJob();
-                return false; //Will need to delete the job and re-create
+                return !delecteJob.Success; //Will need to delete the job and re-create
             }
 
             return true;

@@ -214,7 +214,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 _tracer.Trace("Requesting Model Driven Application Record");
                 // Request to find app module id.
                 QueryExpression find_query = new QueryExpression("appmodule");
-                find_query.Criteria.AddCondition(new ConditionExpression("appmoduleidunique",
+                find_query.Criteria.AddCondition(new ConditionExpression("uniquename",
                     ConditionOperator.Equal, Config.PowerAdminToolbelt_ModelDrivenAppUniqueName));
                 Guid appModuleId = _service.RetrieveMultiple(find_query).Entities[0].Id;
 
@@ -229,7 +229,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 _tracer.Trace("Exception Caught in PrepareMetaData: " + ex.Message + "\n" + ex.ToString());
                 _success = false;
                 _message = "Error while processing the request ";
-                return null;
+                return ToJSONString();
             }
         }
 
@@ -336,7 +336,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
         #region Misc
 
         public const string PowerAdminToolbelt_ModelDrivenAppUniqueName =
-        "/Apps/uniquename/poatb_PowerAdminToolbelt";
+        "poatb_PowerAdminToolbelt";
         #endregion
         #endregion
 
@@ -350,13 +350,15 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 {
                     if (_RuleJobsRepository == null)
                     {
-                        _RuleJobsRepository = new Dictionary<string, string>();
-                        _RuleJobsRepository.Add(ruleKey_workflows, "asyncoperation");
-                        _RuleJobsRepository.Add(rulekey_emails, "email");
-                        _RuleJobsRepository.Add(ruleKey_leads, "lead");
-                        _RuleJobsRepository.Add(ruleKey_traceFiles, "plugintracelog");
-                        _RuleJobsRepository.Add(ruleKey_importJobs, "importjob");
-                        _RuleJobsRepository.Add(ruleKey_auditLogs, "audit");
+                        // Filled before it is published, so no caller sees a part-filled repository.
+                        var repository = new Dictionary<string, string>();
+                        repository.Add(ruleKey_workflows, "asyncoperation");
+                        repository.Add(rulekey_emails, "email");
+                        repository.Add(ruleKey_leads, "lead");
+                        repository.Add(ruleKey_traceFiles, "plugintracelog");
+                        repository.Add(ruleKey_importJobs, "importjob");
+                        repository.Add(ruleKey_auditLogs, "audit");
+                        _RuleJobsRepository = repository;
                     }
                 }
             }
