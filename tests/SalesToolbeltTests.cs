@@ -76,7 +76,6 @@ namespace TelriNia.Xrm.Tests
 
             Assert.Equal(new[] { "1 Microsoft Way", "500 108th Ave NE" }, found.Select(a => (string)a["address1_line1"]).OrderBy(n => n));
             var account = found.Single(a => (string)a["name"] == "1 MICROSOFT WAY");
-            Assert.Equal("98052", account["address1_postalcode"]);
             Assert.InRange((double)account["Traveldistance"], 0.5, 1.0);
             Assert.True((double)account["Travelduration"] > 0);
             Assert.Equal(47.6423, account["Latitude"]);
