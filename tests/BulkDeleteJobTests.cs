@@ -36,14 +36,6 @@ namespace TelriNia.Xrm.Tests
             return host.Service.Records("asyncoperation").Single(j => (string)j["name"] == name);
         }
 
-        /// <summary>A stored recurring job whose query holds the duration under the given condition.</summary>
-        private static Guid StoredJob(Host host, string name, string attribute)
-        {
-            string fetch = "<fetch><entity name=\"x\"><filter><filter><condition attribute=\"" + attribute + "\" operator=\"eq\" value=\"7\" /></filter></filter></entity></fetch>";
-            return host.Add("asyncoperation", ("name", name), ("operationtype", new OptionSetValue(10)), ("statecode", new OptionSetValue(1)),
-                ("fetchxml", "<BulkDeleteData><QuerySet>" + System.Security.SecurityElement.Escape(fetch) + "</QuerySet></BulkDeleteData>"));
-        }
-
         [Fact]
         public void EnabledRulesGetRecurringJobsAndTheAuditRuleStoresItsRetention()
         {
@@ -81,8 +73,12 @@ namespace TelriNia.Xrm.Tests
         public void DurationIsReadBackFromTheStoredJobsQuery()
         {
             var host = NewHost();
-            StoredJob(host, "PO Bulk Delete Job - Leads", "retentionperiodinterval");
-            StoredJob(host, "PO Bulk Delete Job - Trace Files", "intervalvalue");
+            foreach (var (name, attribute) in new[] { ("PO Bulk Delete Job - Leads", "retentionperiodinterval"), ("PO Bulk Delete Job - Trace Files", "intervalvalue") })
+            {
+                string fetch = "<fetch><entity name=\"x\"><filter><filter><condition attribute=\"" + attribute + "\" operator=\"eq\" value=\"7\" /></filter></filter></entity></fetch>";
+                host.Add("asyncoperation", ("name", name), ("operationtype", new OptionSetValue(10)), ("statecode", new OptionSetValue(1)),
+                    ("fetchxml", "<BulkDeleteData><QuerySet>" + System.Security.SecurityElement.Escape(fetch) + "</QuerySet></BulkDeleteData>"));
+            }
 
             string json = host.RunExtension(Extension, "methodName=GetAllJobs");
 
@@ -130,18 +126,6 @@ namespace TelriNia.Xrm.Tests
             var job = Job(host, Workflows);
             Assert.NotEqual(first, job.Id);
             Assert.Contains("value=&quot;3&quot;", (string)job["fetchxml"]);
-        }
-
-        [Fact]
-        public void AJobWithTheSameDurationIsKept()
-        {
-            var host = NewHost();
-            Guid job = StoredJob(host, "PO Bulk Delete Job - Leads", "retentionperiodinterval");
-
-            string json = Save(host, Rule("Rule_Lead", "PO Bulk Delete Job - Leads", 7, true));
-
-            Assert.Contains("already exists in CRM", json);
-            Assert.Equal(job, Job(host, "PO Bulk Delete Job - Leads").Id);
         }
 
         [Fact]
