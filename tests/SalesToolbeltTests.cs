@@ -133,7 +133,7 @@ namespace TelriNia.Xrm.Tests
         {
             var request = Route(3);
 
-            var records = request.GetRoute(Constants.sproutintel_routeoptimizationaccountid);
+            var records = request.GetRoute(Constants.RouteOptimizationAccountEntity);
 
             Assert.Equal(3, records.Count);
             Assert.Equal(new[] { 1, 2, 3 }, records.Select(r => (int)r[Constants.AccountOrigin]));
@@ -155,9 +155,9 @@ namespace TelriNia.Xrm.Tests
             var request = Route(1);
             request.ListOfAccounts[0].fulladdress = "1 Lake St #200, Kirkland, WA 98033";
 
-            Assert.Single(request.GetRoute(Constants.sproutintel_routeoptimizationaccountid));
+            Assert.Single(request.GetRoute(Constants.RouteOptimizationAccountEntity));
             request.ListOfAccounts[0].fulladdress = "2 Nowhere Rd";
-            Assert.Equal(Constants.RouteNotFound, Assert.Throws<Exception>(() => request.GetRoute(Constants.sproutintel_routeoptimizationaccountid)).Message);
+            Assert.Equal(Constants.RouteNotFound, Assert.Throws<Exception>(() => request.GetRoute(Constants.RouteOptimizationAccountEntity)).Message);
         }
 
         [Fact]
@@ -171,8 +171,8 @@ namespace TelriNia.Xrm.Tests
         [Fact]
         public void MoreThanTwentyFiveAccountsAreRefusedAndNoListGivesNothing()
         {
-            Assert.Equal(Constants.MaxNoOfAccounts, Assert.Throws<Exception>(() => Route(26).GetRoute(Constants.sproutintel_routeoptimizationaccountid)).Message);
-            Assert.Null(new RouteOptimizationRequest().GetRoute(Constants.sproutintel_routeoptimizationaccountid));
+            Assert.Equal(Constants.MaxNoOfAccounts, Assert.Throws<Exception>(() => Route(26).GetRoute(Constants.RouteOptimizationAccountEntity)).Message);
+            Assert.Null(new RouteOptimizationRequest().GetRoute(Constants.RouteOptimizationAccountEntity));
             Assert.Empty(_bing.Server.Requests);
         }
 

@@ -15,7 +15,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
         public const string FetchXMLGettingConvertedToQryExpression = "FetchXML is getting converted to a query expression";
         public const string QueryExpression = "The query is a query expression";
         public const string ReadingValuesFromConditions = "Reading the values from the conditions";
-        public const string ConditionExpressions0 = "The query has no conditions";
+        public const string NoConditions = "The query has no conditions";
         public const string GetNearByAccounts = "Getting the nearby accounts";
         public const string NearByAccountsRequestClass = "Creating the nearby accounts request";
         public const string NearByAccounts = "Nearby accounts";
@@ -46,7 +46,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
         #endregion
 
         #region Route record
-        public const string sproutintel_routeoptimizationaccountid = "sproutintel_routeoptimizationaccount";
+        public const string RouteOptimizationAccountEntity = "sproutintel_routeoptimizationaccount";
         public const string ParentAccountId = "id";
         public const string AccountDistance = "sproutintel_distance";
         public const string AccountDuration = "sproutintel_duration";

@@ -178,7 +178,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
             // Zero is excluded because a failed route lookup leaves Traveldistance at its default
             // of 0. Without this check, accounts that could not be routed would pass as being
             // nearby.
-            return distance > 0.0f && distance <= _request.Distance ? true : false;
+            return distance > 0.0f && distance <= _request.Distance;
         }
         private void SetRouteData(double Latitude, double Longitude, NearByAccountsResponse data)
         {

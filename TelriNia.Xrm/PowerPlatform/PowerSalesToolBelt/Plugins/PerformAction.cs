@@ -27,7 +27,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
 
         public void Execute(IServiceProvider pvdr)
         {
-            var crmEvent = (ITracingService)pvdr.GetService(typeof(ITracingService));
+            var tracer = (ITracingService)pvdr.GetService(typeof(ITracingService));
             var context = (IPluginExecutionContext)pvdr.GetService(typeof(IPluginExecutionContext));
             var svcFac = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
             // A null user id gives a service that runs as the user the plugin is registered to run
@@ -36,34 +36,34 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
 
             try
             {
-                crmEvent.Trace($"Started Executing PerformAction Plugin at {DateTime.UtcNow}");
+                tracer.Trace($"Started Executing PerformAction Plugin at {DateTime.UtcNow}");
                 // Only query messages carry this parameter; anything else returns without touching
                 // the output.
                 if (context.InputParameters == null || !context.InputParameters.Contains(Constants.Query)) return;
 
                 // Must run before the licence check, because it is what fills OrgId and OrgName.
-                var qry = GetQueryExpressionFromContext(context, service, crmEvent);
-                string[] PrimaryConditionValues = GetPrimaryConditionValues(qry, crmEvent);
-                PrepareResponse(PrimaryConditionValues, context, service,crmEvent);
+                var qry = GetQueryExpressionFromContext(context, service, tracer);
+                string[] PrimaryConditionValues = GetPrimaryConditionValues(qry, tracer);
+                PrepareResponse(PrimaryConditionValues, context, service, tracer);
                 
             }
             catch (NoCurrentRegistrationException NoRegEx)
             {
                 // Both catch blocks only trace, so a missing registration, bad licence or mapping
                 // failure ends the query with no added records and no error raised to the caller.
-                crmEvent.Trace($"{Constants.NoKeyRegistered}" + NoRegEx.ToString());
+                tracer.Trace($"{Constants.NoKeyRegistered}" + NoRegEx.ToString());
             }
             catch (Exception ex)
             {
-                crmEvent.Trace($"{Constants.Error}" + ex.ToString());
+                tracer.Trace($"{Constants.Error}" + ex.ToString());
             }
             finally
             {
-                crmEvent.Trace("Completed Executing PerformAction Plugin");
+                tracer.Trace("Completed Executing PerformAction Plugin");
             }
         }
 
-        private void PrepareResponse(string[] PrimaryConditionValues, IPluginExecutionContext context, IOrganizationService service, ITracingService crmEvent)
+        private void PrepareResponse(string[] PrimaryConditionValues, IPluginExecutionContext context, IOrganizationService service, ITracingService tracer)
         {
             List<Entity> Accounts = null;
             if (PrimaryConditionValues != null)
@@ -74,7 +74,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                 // response.
                 for (int i = 0; i < PrimaryConditionValues.Length; i++)
                 {
-                    crmEvent.Trace(PrimaryConditionValues[i]);
+                    tracer.Trace(PrimaryConditionValues[i]);
                     // Cheap text checks before deserializing, so segments without these markers
                     // are skipped instead of failing JSON parsing.
                     if (PrimaryConditionValues[i].Contains(Constants.LicenseKey))
@@ -83,20 +83,20 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                         {
                             if (PrimaryConditionValues[i].Contains(Constants.Request))
                             {
-                                crmEvent.Trace($"{Constants.PerformActionRequest}");
+                                tracer.Trace($"{Constants.PerformActionRequest}");
                                 PerformActionRequest RequestObj = JSONSerialization.DeSerializeJson<PerformActionRequest>(PrimaryConditionValues[i]);
-                                crmEvent.Trace($"{Constants.VerifyingLicenseKeyAndFeatureFlag}");
+                                tracer.Trace($"{Constants.VerifyingLicenseKeyAndFeatureFlag}");
                                 // Any exception thrown here skips both actions and reaches the
                                 // catch in Execute.
                                 LicenseKeyStatus.ValidateKeyGetExpirationDate(RequestObj.LicenseKey, OrgId, OrgName, ProductName);
                                 Accounts = null;
                                 if (RequestObj.ActionType == Constants.NearbyAccounts)
                                 {
-                                    Accounts = PerformNearByAccountsAction(RequestObj, service, crmEvent);
+                                    Accounts = PerformNearByAccountsAction(RequestObj, service, tracer);
                                 }
                                 else if (RequestObj.ActionType == Constants.RouteOptimizationRequest)
                                 {
-                                    Accounts = PerformRouteOptimizationAction(RequestObj, crmEvent);
+                                    Accounts = PerformRouteOptimizationAction(RequestObj, tracer);
                                 }
 
                                 // Runs even when the action type matches neither branch; Accounts
@@ -114,7 +114,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
         /// Sets the static organisation fields as a side effect. Returns null when the query is
         /// neither FetchXML nor a QueryExpression.
         /// </summary>
-        private QueryExpression GetQueryExpressionFromContext(IPluginExecutionContext context, IOrganizationService service, ITracingService crmEvent)
+        private QueryExpression GetQueryExpressionFromContext(IPluginExecutionContext context, IOrganizationService service, ITracingService tracer)
         {
             OrgId = context.OrganizationId;
             OrgName = context.OrganizationName;
@@ -122,7 +122,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
             // Checking if there is a query, this is a FetchXML or Query expression
             if (context.InputParameters[Constants.Query] is FetchExpression)
             {
-                crmEvent.Trace($"{Constants.FetchXMLGettingConvertedToQryExpression}");
+                tracer.Trace($"{Constants.FetchXMLGettingConvertedToQryExpression}");
                 FetchExpression FetchQry = (context.InputParameters[Constants.Query] as FetchExpression);
                 FetchXmlToQueryExpressionRequest FetchRequest = new FetchXmlToQueryExpressionRequest { FetchXml = FetchQry.Query };
                 // FetchXML is converted on the server so both query forms can be read through the
@@ -131,26 +131,26 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
             }
             else if (context.InputParameters[Constants.Query] is QueryExpression)
             {
-                crmEvent.Trace($"{Constants.QueryExpression}");
+                tracer.Trace($"{Constants.QueryExpression}");
                 return context.InputParameters[Constants.Query] as QueryExpression;
             }
             return null;
         }
 
-        private string[] GetPrimaryConditionValues(QueryExpression qry, ITracingService crmEvent)
+        private string[] GetPrimaryConditionValues(QueryExpression qry, ITracingService tracer)
         {
             // Only the top-level condition list is checked, so a request placed inside a nested
             // filter is not found.
             if (qry != null && qry.Criteria != null && qry.Criteria.Conditions.Count > 0)
             {
-                crmEvent.Trace($"{Constants.ReadingValuesFromConditions}");
+                tracer.Trace($"{Constants.ReadingValuesFromConditions}");
                 // Assumes the first condition has at least one value; a condition without values
                 // throws here. A value with no '%' gives a one-element array holding the whole
                 // string.
                 return qry.Criteria.Conditions[0].Values[0].ToString().Split('%');
             }
 
-            crmEvent.Trace($"{Constants.ConditionExpressions0}");
+            tracer.Trace($"{Constants.NoConditions}");
 
             return null;
         }
@@ -187,9 +187,9 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                 tracer.Trace($"{Constants.NearByAccountsRequestClass}");
                 NearByAccounts NearByAccountsObj = new NearByAccounts(request, tracer);
                 // The Count below throws if RetrieveRecordsWithInXMiles returns null.
-                var NearByAccounts = NearByAccountsObj.RetrieveRecordsWithInXMiles(service);
-                tracer.Trace($"{Constants.NearByAccounts} : " + NearByAccounts.Count.ToString());
-                return NearByAccounts;
+                var nearByAccounts = NearByAccountsObj.RetrieveRecordsWithInXMiles(service);
+                tracer.Trace($"{Constants.NearByAccounts} : " + nearByAccounts.Count.ToString());
+                return nearByAccounts;
 
             }
             else
@@ -211,7 +211,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolBelt.Plugins
                 routeOptimizationRequest.Longitude = request.Longitude;
 
                 tracer.Trace($"{Constants.CallingRouteOptimization}");
-                var routeOptimizationAccounts = routeOptimizationRequest.GetRoute(Constants.sproutintel_routeoptimizationaccountid, tracer);
+                var routeOptimizationAccounts = routeOptimizationRequest.GetRoute(Constants.RouteOptimizationAccountEntity, tracer);
                 // Throws when GetRoute returns null, which happens when ListOfAccounts is null.
                 tracer.Trace(string.Format(Constants.CompletedRouteOptimization, routeOptimizationAccounts.Count));
                 return routeOptimizationAccounts;
