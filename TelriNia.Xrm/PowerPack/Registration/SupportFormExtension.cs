@@ -178,7 +178,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                 _orgId = pCntx.OrganizationId;
                 tracer.Trace(String.Format("_orgId={0}", _orgId));
                 // The caller's svc is passed here, so the org lookups run with the caller's
-                // permissions even though the parameter is named svcAdmin.
+                // permissions.
                 Execute_RetrieveOrgInfo(pCntx, svc, tracer, out _orgName, out _orgVersion, out _userCount);
                 tracer.Trace(String.Format("_orgName={0}", _orgName ?? "NULL"));
                 tracer.Trace(String.Format("_orgVersion={0}", _orgVersion ?? "NULL"));
@@ -214,21 +214,21 @@ namespace TelriNia.Xrm.PowerPack.Registration
             return ToJSONString();
         }
 
-        private void Execute_RetrieveOrgInfo(IPluginExecutionContext pCntx, IOrganizationService svcAdmin, ITracingService tracer,
+        private void Execute_RetrieveOrgInfo(IPluginExecutionContext pCntx, IOrganizationService svc, ITracingService tracer,
             out string orgName, out string orgVersion, out int user_count)
         {
             try
             {
                 tracer.Trace("Querying org info");
-                RetrieveCurrentOrganizationResponse res = (RetrieveCurrentOrganizationResponse)svcAdmin.Execute(new RetrieveCurrentOrganizationRequest());
+                RetrieveCurrentOrganizationResponse res = (RetrieveCurrentOrganizationResponse)svc.Execute(new RetrieveCurrentOrganizationRequest());
                 tracer.Trace("Querying org resources");
-                RetrieveOrganizationResourcesResponse res1 = (RetrieveOrganizationResourcesResponse)svcAdmin.Execute(new RetrieveOrganizationResourcesRequest());
+                RetrieveOrganizationResourcesResponse res1 = (RetrieveOrganizationResourcesResponse)svc.Execute(new RetrieveOrganizationResourcesRequest());
                 tracer.Trace("extracting data from response");
                 // The context's organization name wins; UniqueName is used only when the context
                 // has none.
-                orgName = pCntx.OrganizationName ?? res.Detail.UniqueName ?? null;
+                orgName = pCntx.OrganizationName ?? res.Detail.UniqueName;
                 tracer.Trace("setting org version");
-                orgVersion = res.Detail.OrganizationVersion ?? null;
+                orgVersion = res.Detail.OrganizationVersion;
                 tracer.Trace("setting current number of users");
                 // This count is the one returned in the JSON; it is not encrypted here.
                 user_count = res1.OrganizationResources.CurrentNumberOfActiveUsers;
@@ -283,7 +283,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                 {
                     // When pp_config is found, it replaces the Feature_Support value from the
                     // extension parameters.
-                    supportSite = (string)entC.GetAttributeValue<string>("pp_config");
+                    supportSite = entC.GetAttributeValue<string>("pp_config");
                 }
 
             }
@@ -294,7 +294,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
         }
 
-        private void Execute_RetrieveUserInfo(Guid userId, IOrganizationService svcAdmin, ITracingService tracer,
+        private void Execute_RetrieveUserInfo(Guid userId, IOrganizationService svc, ITracingService tracer,
             out string userFirstName, out string userLastName, out string userEmailAddress)
         {
             try
@@ -302,7 +302,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                 tracer.Trace("Retrieving UserInfo");
                 // Retrieve throws if the user record cannot be read; the exception reaches Execute
                 // and is reported as a failure.
-                Entity user = svcAdmin.Retrieve("systemuser", userId, new ColumnSet(new string[] { "firstname", "lastname", "internalemailaddress" }));
+                Entity user = svc.Retrieve("systemuser", userId, new ColumnSet(new string[] { "firstname", "lastname", "internalemailaddress" }));
                 tracer.Trace("Retrieved User");
                 // GetAttributeValue returns null for a missing attribute, so each name or e-mail
                 // may be null, and the trace prints NULL for it.
