@@ -21,12 +21,12 @@ namespace AuditLogDeleteTrigger
                 Entity record = new Entity("powerbulkdelete");
                 record["po_name"] = (string)preImage.Attributes["po_name"];
                 record["po_auditlogretentionin3months"] = retention;
-                Guid recordId = service.Create(record);
+                service.Create(record);
 
-                tracingService.Trace("When " + retention, new object[0]);
+                tracingService.Trace("When " + retention);
 
                 DeleteAuditDataRequest request = new DeleteAuditDataRequest();
-                DateTime cutoff = (DateTime.Now).AddMonths(-3 * retention);
+                DateTime cutoff = DateTime.Now.AddMonths(-3 * retention);
                 switch (cutoff.Month)
                 {
                     case 01: case 02: case 03:
@@ -47,13 +47,13 @@ namespace AuditLogDeleteTrigger
                         break;
                 }
 
-                tracingService.Trace("Delete Audit log before: " + request.EndDate, new object[0]);
+                tracingService.Trace("Delete Audit log before: " + request.EndDate);
 
-                var response = service.Execute(request);
+                service.Execute(request);
             }
             catch (Exception ex)
             {
-                tracingService.Trace("TraceError: " + ex.Message, new object[0]);
+                tracingService.Trace("TraceError: " + ex.Message);
                 throw new InvalidPluginExecutionException(ex.Message);
             }
         }
