@@ -178,7 +178,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                         tracer.Trace($"ProcessConfigurationRecord | not IsNullOrEmpty");
                         var cnfg = new ConfigEntity();
                         // TryParseJSON never returns false. Malformed JSON throws, and the outer
-                        // catch handles it, so the line 150 message appears only for an empty
+                        // catch handles it, so the "missing all data" message appears only for an empty
                         // segment.
                         if (TryParseJSON<ConfigEntity>(strStep, out cnfg))
                         {
@@ -416,9 +416,8 @@ namespace TelriNia.Xrm.PowerPack.Registration
                 strStepOn = Serialize(step);
                 tracer.Trace($"**Values | ProcessConfigurationRecord** | strStepOn = {strStepOn}");
 
-                Step step2 = step;
-                step2.IsDiagnosticMode = !step2.IsDiagnosticMode;
-                strStepOff = Serialize(step2);
+                step.IsDiagnosticMode = !step.IsDiagnosticMode;
+                strStepOff = Serialize(step);
                 tracer.Trace($"**Values | ProcessConfigurationRecord** | strStepOff = {strStepOff}");
 
                 #region "Update Entity"
@@ -445,7 +444,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                     entConfig[configEntity.NameField] = "StepDefinition";
                     entConfig[configEntity.ValueField] = strStepOn;
 
-                    var entityId = svc.Create(entConfig);
+                    svc.Create(entConfig);
                 }
 
                 #endregion "Update Entity"  
@@ -462,7 +461,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
         {
             try
             {
-                // ColumnSet restricts the later Update at line 409 to these two attributes.
+                // ColumnSet restricts the later Update of the step to these two attributes.
                 var stepEnitity = svc.Retrieve("sdkmessageprocessingstep", step.Id, new ColumnSet(new string[] { "sdkmessageprocessingstepconfigid", "sdkmessageprocessingstepsecureconfigid" }));
 
                 if (stepEnitity.Contains("sdkmessageprocessingstepsecureconfigid"))
@@ -493,7 +492,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                             {
                                 XmlAttribute onLog = doc.CreateAttribute("onLog");
                                 onLog.Value = isDiagnosticMode ? "onLog" : "";
-                                var node1 = doc.DocumentElement.Attributes.Append(onLog);
+                                doc.DocumentElement.Attributes.Append(onLog);
                             }
                         }
                         // The edited document replaces the default template, so the value written
@@ -544,21 +543,19 @@ namespace TelriNia.Xrm.PowerPack.Registration
             QueryExpression queryConfig = new QueryExpression();
             queryConfig.EntityName = logicalName;
             queryConfig.ColumnSet = new ColumnSet(new string[] { nameField, valueField });
-            FilterExpression criteria = queryConfig.Criteria;
-            FilterExpression filter2 = new FilterExpression
+            FilterExpression nameFilter = new FilterExpression
             {
                 FilterOperator = LogicalOperator.And
             };
-            filter2.Conditions.Add(new ConditionExpression(nameField, ConditionOperator.Equal, nameFieldEval));
-            criteria.AddFilter(filter2);
-            FilterExpression filter1 = queryConfig.Criteria;
-            FilterExpression filter3 = new FilterExpression
+            nameFilter.Conditions.Add(new ConditionExpression(nameField, ConditionOperator.Equal, nameFieldEval));
+            queryConfig.Criteria.AddFilter(nameFilter);
+            FilterExpression valueFilter = new FilterExpression
             {
                 FilterOperator = LogicalOperator.Or
             };
-            filter3.Conditions.Add(new ConditionExpression(valueField, ConditionOperator.Equal, actualStepValue));
-            filter3.Conditions.Add(new ConditionExpression(valueField, ConditionOperator.Equal, possibleStepValue));
-            filter1.AddFilter(filter3);
+            valueFilter.Conditions.Add(new ConditionExpression(valueField, ConditionOperator.Equal, actualStepValue));
+            valueFilter.Conditions.Add(new ConditionExpression(valueField, ConditionOperator.Equal, possibleStepValue));
+            queryConfig.Criteria.AddFilter(valueFilter);
             return svc.RetrieveMultiple(queryConfig);
         }
 
@@ -668,7 +665,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                 // Unmatched steps take the assembly default, and matched steps
                                 // keep their stored flag. For example, a stored true with an
                                 // assembly default of false stays true.
-                                step.IsDiagnosticMode = (!match ? (assembly.IsDiagnosticMode ? true : false) : diagnosticMode);
+                                step.IsDiagnosticMode = (!match ? assembly.IsDiagnosticMode : diagnosticMode);
                                 tracer.Trace(($"**Values | RetrieveMetaData**| {step.Name} DM: {step.IsDiagnosticMode}"));
 
                                 steps.Add(step);
@@ -691,15 +688,15 @@ namespace TelriNia.Xrm.PowerPack.Registration
         }
 
         //copies object to a JSON format string
-        protected string Serialize(object T)
+        protected string Serialize(object obj)
         {
             // DataContractJsonSerializer writes UTF-8, which matches StreamReader's default
             // encoding.
-            MemoryStream stream1 = new MemoryStream();
-            DataContractJsonSerializer ser = new DataContractJsonSerializer(T.GetType());
-            ser.WriteObject(stream1, T);
-            stream1.Position = 0;
-            StreamReader sr = new StreamReader(stream1);
+            MemoryStream stream = new MemoryStream();
+            DataContractJsonSerializer ser = new DataContractJsonSerializer(obj.GetType());
+            ser.WriteObject(stream, obj);
+            stream.Position = 0;
+            StreamReader sr = new StreamReader(stream);
             return sr.ReadToEnd();
         }
 
