@@ -154,7 +154,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolbelt.Extensions
         {
             if (configRecord == null)
             {
-                Guid recGuid = svc.Create(new Entity(ConfigurationConstants.SchemaName)
+                svc.Create(new Entity(ConfigurationConstants.SchemaName)
                 {
                     Attributes =
                     {

@@ -27,28 +27,21 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolbelt.Extensions
         /// </summary>
         public static System.Collections.Generic.IEnumerable<Microsoft.Xrm.Sdk.Entity> RetrieveSettings(Microsoft.Xrm.Sdk.IOrganizationService service, params string[] settingNames)
         {
-            Microsoft.Xrm.Sdk.Query.QueryExpression query;
-            Microsoft.Xrm.Sdk.EntityCollection results;
             Microsoft.Xrm.Sdk.Query.QueryExpression expression = new Microsoft.Xrm.Sdk.Query.QueryExpression();
             expression.ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] {
                         global::A.StringTable.GetString(10614),
                         global::A.StringTable.GetString(10723)});
             expression.Criteria.FilterOperator = Microsoft.Xrm.Sdk.Query.LogicalOperator.And;
-            Microsoft.Xrm.Sdk.DataCollection<Microsoft.Xrm.Sdk.Query.ConditionExpression> conditions = expression.Criteria.Conditions;
-            string attributeName = global::A.StringTable.GetString(10614);
-            Microsoft.Xrm.Sdk.Query.ConditionOperator conditionOperator = Microsoft.Xrm.Sdk.Query.ConditionOperator.In;
             // The string array is passed as object[] so each name becomes a separate value of the
             // In condition instead of one array value.
             object[] values = settingNames;
-            conditions.Add(new Microsoft.Xrm.Sdk.Query.ConditionExpression(attributeName, conditionOperator, values));
+            expression.Criteria.Conditions.Add(new Microsoft.Xrm.Sdk.Query.ConditionExpression(global::A.StringTable.GetString(10614), Microsoft.Xrm.Sdk.Query.ConditionOperator.In, values));
             expression.EntityName = global::A.StringTable.GetString(10648);
             // Reads without taking locks, so a value being changed at the same moment may be read
             // in either state.
             expression.NoLock = true;
             expression.Orders.Add(new Microsoft.Xrm.Sdk.Query.OrderExpression(global::A.StringTable.GetString(5747), Microsoft.Xrm.Sdk.Query.OrderType.Ascending));
-            query = expression;
-            results = service.RetrieveMultiple(query);
-            return results.Entities;
+            return service.RetrieveMultiple(expression).Entities;
         }
 
         /// <summary>
@@ -79,16 +72,14 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolbelt.Extensions
         /// </summary>
         public static T GetValue<T>(string attributeName, Microsoft.Xrm.Sdk.Entity target, Microsoft.Xrm.Sdk.Entity image)
         {
-            T result;
-            result = default(T);
+            T result = default(T);
             if (target.Contains(attributeName))
             {
                 result = target.GetAttributeValue<T>(attributeName);
             }
             else
             {
-                if ((((image != null) 
-                            && image.Contains(attributeName))))
+                if (image != null && image.Contains(attributeName))
                 {
                     result = image.GetAttributeValue<T>(attributeName);
                 }
@@ -112,7 +103,7 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolbelt.Extensions
                 }
                 finally
                 {
-                    if ((reader != null))
+                    if (reader != null)
                     {
                         reader.Dispose();
                     }
@@ -129,11 +120,11 @@ namespace TelriNia.Xrm.PowerPlatform.PowerSalesToolbelt.Extensions
             try
             {
                 System.Runtime.Serialization.Json.DataContractJsonSerializer serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T));
-                result = ((T)(serializer.ReadObject(stream)));
+                result = (T)serializer.ReadObject(stream);
             }
             finally
             {
-                if ((stream != null))
+                if (stream != null)
                 {
                     stream.Dispose();
                 }
