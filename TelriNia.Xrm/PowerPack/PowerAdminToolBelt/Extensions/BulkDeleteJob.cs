@@ -141,7 +141,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 c.Operator = ConditionOperator.NotEqual;
                 // A statecode of 3 is what this code sets before deleting a job, so such jobs are
                 // skipped here.
-                c.Values.Add(3);
+                c.Values.Add(Config.entityAttributeValue_status_completed);
                 fe.Conditions.Add(c);
                 qe.Criteria.AddFilter(fe);
                 // Get all the bulk delete jobs.
@@ -165,7 +165,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
 
                     //update state to completed
 
-                    ent["statecode"] = new OptionSetValue(3);
+                    ent["statecode"] = new OptionSetValue(Config.entityAttributeValue_status_completed);
                     // The state is moved to 3 before the delete, so a job whose delete fails is
                     // still excluded by later queries that filter out statecode 3.
                     service.Update(ent);
@@ -213,7 +213,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
             c = new ConditionExpression();
             c.AttributeName = "statecode";
             c.Operator = ConditionOperator.NotEqual;
-            c.Values.Add(3);
+            c.Values.Add(Config.entityAttributeValue_status_completed);
             fe.Conditions.Add(c);
             qe.Criteria.AddFilter(fe);
             // Get all the bulk delete jobs.
@@ -293,7 +293,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
                 c = new ConditionExpression();
                 c.AttributeName = "operationtype";
                 c.Operator = ConditionOperator.Equal;
-                c.Values.Add(10);
+                c.Values.Add(Config.entityAttributeValue_jobType_workflow);
                 fe1.Conditions.Add(c);
                 qe.Criteria.AddFilter(fe1);
 
@@ -380,19 +380,18 @@ namespace TelriNia.Xrm.PowerPack.PowerAdminToolBelt.Extensions
             try
             {
                 var q = i["fetchxml"].ToString();
-                BulkDeleteData data = new BulkDeleteData();
                 Serializer ser = new Serializer();
-                data = ser.Deserialize<BulkDeleteData>(q);
+                BulkDeleteData data = ser.Deserialize<BulkDeleteData>(q);
 
-                FetchXmlToQueryExpressionRequest fetchRequest1 = new FetchXmlToQueryExpressionRequest{FetchXml = data.QuerySet };
+                FetchXmlToQueryExpressionRequest fetchRequest = new FetchXmlToQueryExpressionRequest{FetchXml = data.QuerySet };
 
-                FetchXmlToQueryExpressionResponse fetchResponse1 = (FetchXmlToQueryExpressionResponse)service.Execute(fetchRequest1);
+                FetchXmlToQueryExpressionResponse fetchResponse = (FetchXmlToQueryExpressionResponse)service.Execute(fetchRequest);
 
-                if (fetchResponse1 != null)
+                if (fetchResponse != null)
                 {
                     // Only the conditions of the first filter are searched, so the interval
                     // condition must sit in that filter.
-                    foreach (var c in fetchResponse1.Query.Criteria.Filters[0].Conditions)
+                    foreach (var c in fetchResponse.Query.Criteria.Filters[0].Conditions)
                     {
                         // Trace file jobs store their period in intervalvalue, while every other
                         // rule uses retentionperiodinterval.
